@@ -10,7 +10,7 @@ namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Infrastructure.Exceptions;
 internal sealed class LemonSqueezyApiException : LemonSqueezyCallException
 {
     /// <summary>
-    /// The base learns whether this failure proves the API did nothing. Only Validation, NotFound
+    /// The base learns whether this failure proves the API did nothing. Only Refused, NotFound
     /// and Unauthorized do, so every other kind is reported as possibly applied.
     /// </summary>
     public LemonSqueezyApiException(
@@ -40,7 +40,7 @@ internal sealed class LemonSqueezyApiException : LemonSqueezyCallException
     /// have happened on its end.
     /// </summary>
     private static bool ProvesNothingWasDone(LemonSqueezyFailureKind kind) =>
-        kind is LemonSqueezyFailureKind.Validation
+        kind is LemonSqueezyFailureKind.Refused
             or LemonSqueezyFailureKind.NotFound
             or LemonSqueezyFailureKind.Unauthorized;
 

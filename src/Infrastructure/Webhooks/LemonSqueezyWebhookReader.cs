@@ -30,7 +30,7 @@ internal sealed class LemonSqueezyWebhookReader : ILemonSqueezyWebhookReader
         }
 
         LemonSqueezyWebhookOrderWire? attributes = wire.Data?.Attributes;
-        LemonSqueezyWebhookOrderItemWire? firstItem = attributes?.FirstOrderItem;
+        LemonSqueezyWebhookItemWire? firstItem = attributes?.FirstOrderItem;
 
         // Test mode is taken from meta first, then from the order attributes, then from the first
         // order item. The first value that is present wins.
