@@ -34,7 +34,7 @@ public sealed class PaymentRuleTests
 
         Assert.Equal(LemonSqueezyRejection.UnsupportedCurrency, currency.Rejection);
         Assert.Equal((LemonSqueezyRejection.SettingMissing, "webhook_secret"), (missing.Rejection, missing.Setting));
-        Assert.Equal(0, await harness.Store.ListKeysAsync("", 10, None).ContinueWith(keys => keys.Result.Count));
+        Assert.Empty(await harness.Store.ListKeysAsync("", 10, None));
     }
 
     [Fact]
