@@ -59,7 +59,7 @@ internal sealed class Panel(
     string returnUrl) : IPluginHostPaymentApi
 {
     private readonly Dictionary<string, string> _transactions = new();
-    private readonly Dictionary<string, long> _refunded = new();
+    private readonly Dictionary<string, Dictionary<string, long>> _refunds = new();
 
     /// <summary>Runs one command and prints its result, a line each.</summary>
     public async Task RunAsync(string command, string[] words) => Console.WriteLine((command, words) switch
@@ -120,6 +120,7 @@ internal sealed class Panel(
 
     private async Task<string> RefundAsync(string checkout, long amount, string refundId)
     {
+        var refunds = _refunds.TryGetValue(checkout, out var known) ? known : _refunds[checkout] = new();
         var reference = await payments.RefundAsync(
             new RefundInstruction
             {
@@ -127,10 +128,10 @@ internal sealed class Panel(
                 TransactionId = _transactions.GetValueOrDefault(checkout),
                 RefundId = refundId,
                 AmountMinor = amount,
-                AlreadyRefundedMinor = _refunded.GetValueOrDefault(checkout),
+                AlreadyRefundedMinor = refunds.Where(refund => refund.Key != refundId).Sum(refund => refund.Value),
             },
             CancellationToken.None);
-        _refunded[checkout] = _refunded.GetValueOrDefault(checkout) + amount;
+        refunds[refundId] = amount;
         Console.WriteLine($"refund {reference}");
         return await PostDeliveriesAsync();
     }

@@ -99,6 +99,13 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void CurrencyCodeIsTheConfiguredCurrencysNumericCode()
+    {
+        Assert.Equal("840", new Harness().Gateway.CurrencyCode);
+        Assert.Equal("978", new Harness(new() { [Harness.PluginSection + "currency"] = "EUR" }).Gateway.CurrencyCode);
+    }
+
+    [Fact]
     public async Task ConnectionStatusReportsHealthyAnotherCurrencyAndAMissingSetting()
     {
         var healthy = await new Harness().Gateway.GetStatusAsync(None);
