@@ -18,23 +18,23 @@ internal sealed class LemonSqueezySettings
     /// <summary>Reads the configured mode, falling back to Test.</summary>
     public LemonSqueezyMode Mode()
     {
-        var raw = Optional("mode");
+        var raw = Optional(LemonSqueezyConfigKeys.Mode);
 
         // Only an absent mode falls back to Test. A present but unrecognized value is rejected,
         // not treated as Test.
         return raw is null
             ? LemonSqueezyMode.Test
             : LemonSqueezyModes.Read(raw)
-              ?? throw Rejected(LemonSqueezyRejection.SettingInvalid, "mode");
+              ?? throw Rejected(LemonSqueezyRejection.SettingInvalid, LemonSqueezyConfigKeys.Mode);
     }
 
     /// <summary>Reads the configured currency. It is deliberately NOT a mode-dependent family.</summary>
     public LemonSqueezyCurrency Currency()
     {
-        var alpha = Optional("currency") ?? DefaultCurrency;
+        var alpha = Optional(LemonSqueezyConfigKeys.Currency) ?? DefaultCurrency;
 
         return LemonSqueezyCurrencies.FromAlpha(alpha)
-               ?? throw Rejected(LemonSqueezyRejection.SettingInvalid, "currency");
+               ?? throw Rejected(LemonSqueezyRejection.SettingInvalid, LemonSqueezyConfigKeys.Currency);
     }
 
     /// <summary>
@@ -71,12 +71,12 @@ internal sealed class LemonSqueezySettings
     /// Any mode other than Test reads the live settings family.
     /// </summary>
     public long StoreId(LemonSqueezyMode mode) => Number(mode == LemonSqueezyMode.Test
-        ? "test_store_id"
-        : "live_store_id");
+        ? LemonSqueezyConfigKeys.TestStoreId
+        : LemonSqueezyConfigKeys.LiveStoreId);
 
     public long VariantId(LemonSqueezyMode mode) => Number(mode == LemonSqueezyMode.Test
-        ? "test_variant_id"
-        : "live_variant_id");
+        ? LemonSqueezyConfigKeys.TestVariantId
+        : LemonSqueezyConfigKeys.LiveVariantId);
 
     /// <summary>
     /// Reads the API key for <paramref name="mode"/>, well-formed and distinct from the
@@ -107,16 +107,16 @@ internal sealed class LemonSqueezySettings
     /// The shared webhook signing secret. It exists once, so the distinctness rule does
     /// NOT apply to it.
     /// </summary>
-    public string? WebhookSecret() => Optional("webhook_secret");
+    public string? WebhookSecret() => Optional(LemonSqueezyConfigKeys.WebhookSecret);
 
     /// <summary>The secret, or the naming rejection when the admin has not saved one.</summary>
     public string RequireWebhookSecret() => WebhookSecret()
                                             ?? throw Rejected(LemonSqueezyRejection.SettingMissing,
-                                                "webhook_secret");
+                                                LemonSqueezyConfigKeys.WebhookSecret);
 
     private static string ApiKeySetting(LemonSqueezyMode mode) => mode == LemonSqueezyMode.Test
-        ? "test_api_key"
-        : "live_api_key";
+        ? LemonSqueezyConfigKeys.TestApiKey
+        : LemonSqueezyConfigKeys.LiveApiKey;
 
     private static LemonSqueezyRejectedException Rejected(LemonSqueezyRejection rejection, string setting) => new(
         rejection, setting);
