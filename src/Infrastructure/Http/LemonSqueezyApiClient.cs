@@ -69,14 +69,14 @@ internal sealed class LemonSqueezyApiClient : ILemonSqueezyApi
         string request = LemonSqueezyRequests.CreateCheckout(order);
 
         LemonSqueezyResourceWire<LemonSqueezyCheckoutAttributesWire> data = Read<LemonSqueezyCheckoutAttributesWire>(
-            await SendAsync(HttpMethod.Post, LemonSqueezyEndpoints.Checkouts, "create checkout", request, ct),
+            await SendAsync(HttpMethod.Post, LemonSqueezyEndpoints.Checkouts, LemonSqueezyOperations.CreateCheckout, request, ct),
             LemonSqueezyRequests.CheckoutsType,
-            "create checkout");
+            LemonSqueezyOperations.CreateCheckout);
 
         // A resource with the right type but no attributes is treated as unreadable, never as an
         // absent record.
         return data.Attributes?.ToDomain(data.Id)
-            ?? throw Unreadable("create checkout");
+            ?? throw Unreadable(LemonSqueezyOperations.CreateCheckout);
     }
 
     public async Task<LemonSqueezyCheckout?> GetCheckoutAsync(string checkoutId, CancellationToken ct)
@@ -87,14 +87,14 @@ internal sealed class LemonSqueezyApiClient : ILemonSqueezyApi
                 await SendAsync(
                     HttpMethod.Get,
                     LemonSqueezyEndpoints.Checkout(checkoutId),
-                    "get checkout",
+                    LemonSqueezyOperations.GetCheckout,
                     null,
                     ct),
                 LemonSqueezyRequests.CheckoutsType,
-                "get checkout");
+                LemonSqueezyOperations.GetCheckout);
 
             return data.Attributes?.ToDomain(data.Id)
-                ?? throw Unreadable("get checkout");
+                ?? throw Unreadable(LemonSqueezyOperations.GetCheckout);
         }
         catch (LemonSqueezyApiException ex) when (ex.Kind == LemonSqueezyFailureKind.NotFound)
         {
@@ -107,12 +107,12 @@ internal sealed class LemonSqueezyApiClient : ILemonSqueezyApi
         try
         {
             LemonSqueezyResourceWire<LemonSqueezyOrderAttributesWire> data = Read<LemonSqueezyOrderAttributesWire>(
-                await SendAsync(HttpMethod.Get, LemonSqueezyEndpoints.Order(orderId), "get order", null, ct),
+                await SendAsync(HttpMethod.Get, LemonSqueezyEndpoints.Order(orderId), LemonSqueezyOperations.GetOrder, null, ct),
                 LemonSqueezyRequests.OrdersType,
-                "get order");
+                LemonSqueezyOperations.GetOrder);
 
             return data.Attributes?.ToDomain(data.Id)
-                ?? throw Unreadable("get order");
+                ?? throw Unreadable(LemonSqueezyOperations.GetOrder);
         }
         catch (LemonSqueezyApiException ex) when (ex.Kind == LemonSqueezyFailureKind.NotFound)
         {
@@ -122,15 +122,15 @@ internal sealed class LemonSqueezyApiClient : ILemonSqueezyApi
 
     public async Task<LemonSqueezyOrder> RefundOrderAsync(string orderId, long amountMinor, CancellationToken ct)
     {
-        string? request = LemonSqueezyRequests.RefundOrder(orderId, amountMinor);
+        string request = LemonSqueezyRequests.RefundOrder(orderId, amountMinor);
 
         LemonSqueezyResourceWire<LemonSqueezyOrderAttributesWire> data = Read<LemonSqueezyOrderAttributesWire>(
-            await SendAsync(HttpMethod.Post, LemonSqueezyEndpoints.OrderRefund(orderId), "refund order", request, ct),
+            await SendAsync(HttpMethod.Post, LemonSqueezyEndpoints.OrderRefund(orderId), LemonSqueezyOperations.RefundOrder, request, ct),
             LemonSqueezyRequests.OrdersType,
-            "refund order");
+            LemonSqueezyOperations.RefundOrder);
 
         return data.Attributes?.ToDomain(data.Id)
-            ?? throw Unreadable("refund order");
+            ?? throw Unreadable(LemonSqueezyOperations.RefundOrder);
     }
 
     public async Task<LemonSqueezyStore?> GetStoreAsync(string storeId, CancellationToken ct)
@@ -138,12 +138,12 @@ internal sealed class LemonSqueezyApiClient : ILemonSqueezyApi
         try
         {
             LemonSqueezyResourceWire<LemonSqueezyStoreAttributesWire> data = Read<LemonSqueezyStoreAttributesWire>(
-                await SendAsync(HttpMethod.Get, LemonSqueezyEndpoints.Store(storeId), "get store", null, ct),
+                await SendAsync(HttpMethod.Get, LemonSqueezyEndpoints.Store(storeId), LemonSqueezyOperations.GetStore, null, ct),
                 LemonSqueezyRequests.StoresType,
-                "get store");
+                LemonSqueezyOperations.GetStore);
 
             return data.Attributes?.ToDomain(data.Id)
-                ?? throw Unreadable("get store");
+                ?? throw Unreadable(LemonSqueezyOperations.GetStore);
         }
         catch (LemonSqueezyApiException ex) when (ex.Kind == LemonSqueezyFailureKind.NotFound)
         {
@@ -156,12 +156,12 @@ internal sealed class LemonSqueezyApiClient : ILemonSqueezyApi
         try
         {
             LemonSqueezyResourceWire<LemonSqueezyVariantAttributesWire> data = Read<LemonSqueezyVariantAttributesWire>(
-                await SendAsync(HttpMethod.Get, LemonSqueezyEndpoints.Variant(variantId), "get variant", null, ct),
+                await SendAsync(HttpMethod.Get, LemonSqueezyEndpoints.Variant(variantId), LemonSqueezyOperations.GetVariant, null, ct),
                 LemonSqueezyRequests.VariantsType,
-                "get variant");
+                LemonSqueezyOperations.GetVariant);
 
             return data.Attributes?.ToDomain(data.Id)
-                ?? throw Unreadable("get variant");
+                ?? throw Unreadable(LemonSqueezyOperations.GetVariant);
         }
         catch (LemonSqueezyApiException ex) when (ex.Kind == LemonSqueezyFailureKind.NotFound)
         {
@@ -326,7 +326,7 @@ internal sealed class LemonSqueezyApiClient : ILemonSqueezyApi
             title,
             pointer);
 
-        // Operation names passed to this method are always literals written in this class. Nothing
+        // Operation names passed to this method are always constants of LemonSqueezyOperations. Nothing
         // from the response reaches the exception except the status and the accepted values.
         return new LemonSqueezyApiException(operation, kind, status, title, pointer);
     }
