@@ -39,7 +39,7 @@ internal static class LemonSqueezyRequests
                         new LemonSqueezyCustomDataWire(
                             new Dictionary<string, string>
                             {
-                                ["hostpanel_order"] = order.OrderNumber,
+                                [LemonSqueezyOrderLink.CustomDataKey] = order.OrderNumber,
                             },
                             order.PayerEmail,
                             order.PayerName,

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Renrelia.Hostpanel.Plugins.LemonSqueezy.Domain;
 using Renrelia.Hostpanel.Plugins.LemonSqueezy.Infrastructure.Dtos;
 
 namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Infrastructure.Json;
@@ -12,7 +13,7 @@ internal static class LemonSqueezyCustomData
     public static string? OrderNumber(JsonElement? custom)
     {
         if (custom is not { ValueKind: JsonValueKind.Object } value
-            || !value.TryGetProperty("hostpanel_order", out JsonElement orderNumber)
+            || !value.TryGetProperty(LemonSqueezyOrderLink.CustomDataKey, out JsonElement orderNumber)
             || orderNumber.ValueKind != JsonValueKind.String)
         {
             return null;
