@@ -46,7 +46,7 @@ internal sealed class LemonSqueezyConnectionCheck
     /// What the person in charge of the plugin is warned at - less than the full 1,000 keys a
     /// plugin may keep, so there is still time to act before new keys are refused.
     /// </summary>
-    public static int WarnAtKeys => 1000 * LemonSqueezyConnectionCheck.WarnAtPercent / WholePercent;
+    public static int WarnAtKeys => 1000 * WarnAtPercent / WholePercent;
 
     public async Task<PluginStatusReport> CheckAsync(CancellationToken ct)
     {

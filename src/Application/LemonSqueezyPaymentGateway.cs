@@ -105,7 +105,7 @@ public sealed class LemonSqueezyPaymentGateway : PaymentGatewayBase, IPaymentPlu
 
         // The amount is from 1 to 2147483647 minor units, so it fits a 32-bit integer.
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(instruction.AmountMinor);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(instruction.AmountMinor, (long)int.MaxValue);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(instruction.AmountMinor, LemonSqueezyAmounts.MaxMinor);
 
         // The signing secret has to be in place before an order reaches the service, since the host holds nothing of an
         // answer coming without one.
@@ -198,12 +198,12 @@ public sealed class LemonSqueezyPaymentGateway : PaymentGatewayBase, IPaymentPlu
         ArgumentException.ThrowIfNullOrWhiteSpace(instruction.GatewayOrderId);
 
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(instruction.AmountMinor);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(instruction.AmountMinor, (long)int.MaxValue);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(instruction.AmountMinor, LemonSqueezyAmounts.MaxMinor);
 
         // Zero already refunded is allowed. Both amounts are capped like the charge, so their sum
         // stays far inside a long.
         ArgumentOutOfRangeException.ThrowIfNegative(instruction.AlreadyRefundedMinor);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(instruction.AlreadyRefundedMinor, (long)int.MaxValue);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(instruction.AlreadyRefundedMinor, LemonSqueezyAmounts.MaxMinor);
 
         // Unlike a status read, a refund for a malformed identifier throws rather than reporting
         // Unknown.
@@ -353,7 +353,7 @@ public sealed class LemonSqueezyPaymentGateway : PaymentGatewayBase, IPaymentPlu
         return new LemonSqueezyOrderLocator(api, _orders, environment, Logger);
     }
 
-    private LemonSqueezyApiClient CreateClient(Domain.Enums.LemonSqueezyMode mode)
+    private LemonSqueezyApiClient CreateClient(LemonSqueezyMode mode)
     {
         // A new API client per call, keyed for the given mode, over the one shared HttpClient.
         return new LemonSqueezyApiClient(_http, _settings.ApiKey(mode), Logger, _pluginHttp);
