@@ -9,6 +9,6 @@ namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Domain;
 internal sealed record LemonSqueezyLocation(
     LemonSqueezyLocationKind Kind,
     LemonSqueezyCheckout? Checkout,
-    string OrderNumber,
+    string? OrderNumber,
     LemonSqueezyOrderRecord? Order
 );

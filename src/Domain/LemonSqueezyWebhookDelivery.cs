@@ -5,7 +5,7 @@ namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Domain;
 /// describes, no more than the log needs.
 /// </summary>
 internal sealed record LemonSqueezyWebhookDelivery(
-    string EventName,
+    string? EventName,
     bool? TestMode,
     string? DataType,
     string? OrderId,

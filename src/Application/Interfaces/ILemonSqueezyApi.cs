@@ -13,10 +13,10 @@ internal interface ILemonSqueezyApi
         LemonSqueezyCheckoutOrder order, CancellationToken ct);
 
     /// <summary>Reads a checkout.</summary>
-    Task<LemonSqueezyCheckout> GetCheckoutAsync(string checkoutId, CancellationToken ct);
+    Task<LemonSqueezyCheckout?> GetCheckoutAsync(string checkoutId, CancellationToken ct);
 
     /// <summary>Reads an order.</summary>
-    Task<LemonSqueezyOrder> GetOrderAsync(string orderId, CancellationToken ct);
+    Task<LemonSqueezyOrder?> GetOrderAsync(string orderId, CancellationToken ct);
 
     /// <summary>
     /// Takes a refund of the stated amount of a paid order.
@@ -25,8 +25,8 @@ internal interface ILemonSqueezyApi
         string orderId, long amountMinor, CancellationToken ct);
 
     /// <summary>Reads a store.</summary>
-    Task<LemonSqueezyStore> GetStoreAsync(string storeId, CancellationToken ct);
+    Task<LemonSqueezyStore?> GetStoreAsync(string storeId, CancellationToken ct);
 
     /// <summary>Reads a variant.</summary>
-    Task<LemonSqueezyVariant> GetVariantAsync(string variantId, CancellationToken ct);
+    Task<LemonSqueezyVariant?> GetVariantAsync(string variantId, CancellationToken ct);
 }

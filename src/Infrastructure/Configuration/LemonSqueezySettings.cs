@@ -11,9 +11,9 @@ internal sealed class LemonSqueezySettings
 {
     private const string DefaultCurrency = "USD";
 
-    private readonly Func<string, string> _read;
+    private readonly Func<string, string?> _read;
 
-    public LemonSqueezySettings(Func<string, string> read) => _read = read;
+    public LemonSqueezySettings(Func<string, string?> read) => _read = read;
 
     /// <summary>Reads the configured mode, falling back to Test.</summary>
     public LemonSqueezyMode Mode()

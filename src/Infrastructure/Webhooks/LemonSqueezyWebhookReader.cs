@@ -12,7 +12,7 @@ internal sealed class LemonSqueezyWebhookReader : ILemonSqueezyWebhookReader
     /// Malformed JSON and a literal JSON null both give null instead of throwing. Any other body
     /// builds a delivery, and each part missing from meta or data just leaves its field null.
     /// </summary>
-    public LemonSqueezyWebhookDelivery Read(ReadOnlySpan<byte> body)
+    public LemonSqueezyWebhookDelivery? Read(ReadOnlySpan<byte> body)
     {
         LemonSqueezyWebhookWire? wire;
         try
