@@ -3,7 +3,7 @@ using Renrelia.Hostpanel.Plugins.LemonSqueezy.Domain.Enums;
 namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Domain;
 
 /// <summary>
-/// Where the customer is taken after paying, together with the checkout, the host order number
+/// What locating an order through its checkout found: its kind, with the checkout, the host order number
 /// and the Lemon Squeezy order recorded for it.
 /// </summary>
 internal sealed record LemonSqueezyLocation(

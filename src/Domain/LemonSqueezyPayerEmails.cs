@@ -1,7 +1,7 @@
 namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Domain;
 
 /// <summary>
-/// Ranges: what Lemon Squeezy will take as an email in checkout prefill.
+/// What Lemon Squeezy will take as an email in checkout prefill.
 ///
 /// The host keeps a client's email, so it pre-fills every order.  Lemon
 /// Squeezy refuses a checkout whose email does not look like one, and such
@@ -28,9 +28,9 @@ internal static class LemonSqueezyPayerEmails
     {
         // Trimming first keeps surrounding spaces from failing the white-space check below. A null
         // email stays null and yields no prefill.
-        var word = payerEmail?.Trim();
-        if (string.IsNullOrEmpty(word) || word.Length > MaxLength
-            || word.Any(c => char.IsWhiteSpace(c) || char.IsControl(c)))
+        var email = payerEmail?.Trim();
+        if (string.IsNullOrEmpty(email) || email.Length > MaxLength
+            || email.Any(c => char.IsWhiteSpace(c) || char.IsControl(c)))
         {
             return null;
         }
@@ -38,9 +38,9 @@ internal static class LemonSqueezyPayerEmails
         // The address needs text before the @ (at > 0) and exactly one @, because the first and
         // last match agree. It also needs text after it. "a@b" passes; "@b", "a@" and "a@b@c" do
         // not.
-        var at = word.IndexOf(AtSign);
-        return at > 0 && at == word.LastIndexOf(AtSign) && at < word.Length - 1
-            ? word
+        var at = email.IndexOf(AtSign);
+        return at > 0 && at == email.LastIndexOf(AtSign) && at < email.Length - 1
+            ? email
             : null;
     }
 }

@@ -1,7 +1,7 @@
 namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Domain;
 
 /// <summary>
-/// Ranges: what Lemon Squeezy will take as a name in checkout prefill.
+/// What Lemon Squeezy will take as a name in checkout prefill.
 ///
 /// Sending the client's name prefills the checkout, so the person does not
 /// type what the host already has for them.  Only what Lemon Squeezy can
@@ -24,13 +24,13 @@ internal static class LemonSqueezyPayerNames
     {
         // Trimming before measuring means surrounding white space neither counts toward MaxLength
         // nor passes as a name on its own.
-        var word = payerName?.Trim();
+        var name = payerName?.Trim();
 
         // Unlike an email, a name may hold inner spaces. A name over 128 characters is dropped
         // whole, not shortened.
-        return !string.IsNullOrEmpty(word) && word.Length <= MaxLength
-            && !word.Any(char.IsControl)
-                ? word
+        return !string.IsNullOrEmpty(name) && name.Length <= MaxLength
+            && !name.Any(char.IsControl)
+                ? name
                 : null;
     }
 }

@@ -1,7 +1,7 @@
 namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Domain;
 
 /// <summary>
-/// Ranges: what an order is called on its Lemon Squeezy checkout page.
+/// What an order is called on its Lemon Squeezy checkout page.
 ///
 /// The name is the heading the person paying sees: the invoice's
 /// description, with the order number as the fallback for a caller that

@@ -76,9 +76,9 @@ internal static class LemonSqueezyRefundJournals
         // "1,000" read as no record. So does a number above long.MaxValue.
         return fields is [{ Length: DigestLength } name, var amount, var total]
             && name.All(c => char.IsAsciiHexDigitLower(c) || char.IsAsciiDigit(c))
-            && long.TryParse(amount, NumberStyles.None, CultureInfo.InvariantCulture, out var caught)
-            && long.TryParse(total, NumberStyles.None, CultureInfo.InvariantCulture, out var due)
-                ? new LemonSqueezyRefundStart(name, caught, due)
+            && long.TryParse(amount, NumberStyles.None, CultureInfo.InvariantCulture, out var amountMinor)
+            && long.TryParse(total, NumberStyles.None, CultureInfo.InvariantCulture, out var expectedTotalMinor)
+                ? new LemonSqueezyRefundStart(name, amountMinor, expectedTotalMinor)
                 : null;
     }
 

@@ -2,8 +2,8 @@ using System.Text.Json.Serialization;
 namespace Renrelia.Hostpanel.Plugins.LemonSqueezy.Infrastructure.Dtos;
 /// <summary>
 /// Attributes of the checkout resource on POST /v1/checkouts (document at
-/// https://docs.lemonsqueezy.com/help/checkout/checkout-sessions). The slice
-/// ships the one-off product checkout with a custom price; checkout_data
+/// https://docs.lemonsqueezy.com/help/checkout/checkout-sessions). The plugin
+/// sends a one-off product checkout with a custom price; checkout_data
 /// carries the local order number back on the completion webhook.
 /// </summary>
 internal sealed record LemonSqueezyCheckoutRequestAttributesWire(
